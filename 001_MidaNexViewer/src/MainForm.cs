@@ -227,6 +227,9 @@ public sealed class MainForm : Form
             // Kept at x ≥ 640 so the label never overlaps the buttons, which end at 616.
             _statusLabel.Location = new Point(Math.Max(640, ClientSize.Width - 360), 16);
         };
+        // Places the status label now that the header card is docked to its full width; the label's
+        // first position was taken against the card's default size.
+        OnResize(EventArgs.Empty);
 
         DragEnter += (_, e) =>
         {
@@ -348,7 +351,7 @@ public sealed class MainForm : Form
             string[] attempts =
             {
                 userData,
-                GetWebViewUserDataFolder("_pid" + Environment.ProcessId),
+                GetWebViewUserDataFolder("_pid" + System.Diagnostics.Process.GetCurrentProcess().Id),
             };
 
             foreach (var user in attempts)
