@@ -202,8 +202,10 @@ namespace TFlex.Model
             var uri = Archive ? Path.GetFileNameWithoutExtension(path) + ".bin"
                 : "data:application/octet-stream;base64," + Convert.ToBase64String(binBytes);
             var json = "{\"asset\":{\"version\":\"2.0\",\"generator\":\"T-FLEX CAD stand-in\"},\"scene\":0,"
-                + "\"scenes\":[{\"nodes\":[" + string.Join(",", Enumerable.Range(0, nodes.Count)) + "]}],"
-                + "\"nodes\":[" + string.Join(",", nodes) + "],\"meshes\":[" + string.Join(",", meshes) + "],"
+                + F("\"scenes\":[{{\"nodes\":[{0}]}}],", nodes.Count)
+                // glTF is Y-up and the CAD Z-up: a root node turns the bodies -90° about X.
+                + "\"nodes\":[" + string.Join(",", nodes) + ",{\"name\":\"Root\",\"matrix\":[1,0,0,0,0,0,-1,0,0,1,0,0,0,0,0,1],"
+                + "\"children\":[" + string.Join(",", Enumerable.Range(0, nodes.Count)) + "]}],\"meshes\":[" + string.Join(",", meshes) + "],"
                 + "\"materials\":[{\"name\":\"Default\",\"pbrMetallicRoughness\":{\"baseColorFactor\":[0.72,0.74,0.76,1],\"metallicFactor\":0.35,\"roughnessFactor\":0.45}}],"
                 + "\"accessors\":[" + string.Join(",", accessors) + "],\"bufferViews\":[" + string.Join(",", views) + "],"
                 + F("\"buffers\":[{{\"byteLength\":{0},\"uri\":\"{1}\"}}]}}", binBytes.Length, uri);

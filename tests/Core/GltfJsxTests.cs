@@ -1,3 +1,6 @@
+using System.Text;
+using System.Text.RegularExpressions;
+using MidaNex.Core.Adapters;
 using MidaNex.Core.Pipeline;
 using Xunit;
 
@@ -20,6 +23,20 @@ public class GltfJsxTests
         Assert.Contains("gltfjsx", jsx);
         Assert.Contains("nodes.Pillar_1", jsx);
         Assert.Contains("model.glb", jsx);
+    }
+
+    [Fact]
+    public void InstancedComponentLoadsAGlbThatTheArchiveHolds()
+    {
+        var archive = Path.Combine(TestFiles.NewDir(), "a.midaNex");
+        var options = TestFiles.Options(archive);
+        options.GltfJsxInstance = true;
+        var runner = GltfJsxLocator.CreateRunner(new[] { TestFiles.InstallRoot() });
+
+        Assert.True(new ExportPipeline(new DemoCadAdapter("DemoAssembly"), runner, TestFiles.LoadAsset).Run(options, null).Success);
+
+        var loaded = Regex.Match(TestFiles.ReadEntry(archive, "Model.jsx"), @"useGLTF\('/([^']+)'\)").Groups[1].Value;
+        Assert.Equal("glTF", Encoding.ASCII.GetString(TestFiles.ReadBytes(archive, loaded), 0, 4));
     }
 
     [Fact]

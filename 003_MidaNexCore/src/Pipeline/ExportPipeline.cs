@@ -78,6 +78,9 @@ public sealed class ExportPipeline
                     && _runner.TryRun(glbPath, jsxPath, options.GltfJsxInstance, out jsxError))
                 {
                     files["Model.jsx"] = File.ReadAllBytes(jsxPath);
+                    // With --instance gltfjsx transforms the GLB first, and its component loads that one.
+                    var transformed = Path.Combine(work, "model-transformed.glb");
+                    if (File.Exists(transformed)) files["model-transformed.glb"] = File.ReadAllBytes(transformed);
                 }
                 else
                 {
