@@ -15,7 +15,7 @@ namespace MidaNex.Core.Pipeline;
 /// </summary>
 public sealed class ExportPipeline
 {
-    public const string PreviewEntry = "preview/index.html";
+    private const string PreviewEntry = "preview/index.html";
 
     /// <summary>-90° about X, column-major: CAD Z-up becomes glTF Y-up.</summary>
     private static readonly double[] ZUpToYUp = { 1, 0, 0, 0, 0, 0, -1, 0, 0, 1, 0, 0, 0, 0, 0, 1 };
