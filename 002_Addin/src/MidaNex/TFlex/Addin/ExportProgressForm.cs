@@ -9,7 +9,7 @@ namespace MidaNex.TFlex.Addin
     /// Modeless progress window. ControlBox is off so the user cannot close it mid-export, and
     /// TopMost keeps it above the CAD window.
     /// </summary>
-    internal sealed class ExportProgressForm : Form
+    internal sealed class ExportProgressForm : Form, IProgress<ExportProgress>
     {
         private readonly Label _title;
         private readonly Label _stage;
@@ -96,6 +96,8 @@ namespace MidaNex.TFlex.Addin
             Controls.Add(_bar);
             Controls.Add(_detail);
         }
+
+        public void Report(ExportProgress value) => Apply(value);
 
         /// <summary>
         /// Callable from any thread. Reports that arrive after the form is disposed are dropped.

@@ -127,9 +127,9 @@ namespace MidaNex.TFlex.Addin
                 progressForm.Apply(new ExportProgress { Percent = 1, Stage = "Старт экспорта", Detail = "LOD: " + opts.Lod });
                 System.Windows.Forms.Application.DoEvents();
 
-                // Progress<T> posts reports through the synchronization context captured here, so
-                // Apply runs on the UI thread.
-                var progress = new System.Progress<ExportProgress>(progressForm.Apply);
+                // The form takes each report directly on this thread, so Apply repaints it while
+                // the export runs.
+                IProgress<ExportProgress> progress = progressForm;
                 var adapter = new TFlexCadAdapter(document);
                 var runner = GltfJsxLocator.CreateRunner(new[]
                 {
