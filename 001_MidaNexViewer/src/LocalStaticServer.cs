@@ -72,9 +72,10 @@ internal sealed class LocalStaticServer : IDisposable
             }
 
             var full = Path.GetFullPath(Path.Combine(_root, path.Replace('/', Path.DirectorySeparatorChar)));
-            // The resolved path must stay under the root folder; a request that climbs out with
-            // ".." gets the same 404 as a missing file.
-            if (!full.StartsWith(Path.GetFullPath(_root), StringComparison.OrdinalIgnoreCase) || !File.Exists(full))
+            // The resolved path must stay under the root folder, taken with its trailing separator so
+            // a sibling whose name begins with the root's does not pass; a request that climbs out
+            // with ".." gets the same 404 as a missing file.
+            if (!full.StartsWith(Path.GetFullPath(_root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(full))
             {
                 ctx.Response.StatusCode = 404;
                 ctx.Response.Close();

@@ -477,6 +477,10 @@ public sealed class MainForm : Form
             // ArchivePath is taken to be set whenever Success is true.
             await OpenArchiveAsync(result.ArchivePath!);
         }
+        catch (Exception ex)
+        {
+            Dialog.Show(this, ex.Message, "MidaNex", Buttons.OK, true);
+        }
         finally
         {
             SetBusy(false);
