@@ -145,8 +145,7 @@ namespace TFlex.Model
 
     /// <summary>
     /// Writes the document's bodies as glTF 2.0: one node and mesh per body with positions and
-    /// normals. A .gltf with its buffer as a base64 data URI, or with Archive a zip of the .gltf and
-    /// its .bin.
+    /// normals. A .gltf with its .bin beside it, or with Archive a zip of the two.
     /// </summary>
     public sealed class ExportToGltf2 : ExportToFacet
     {
@@ -199,8 +198,7 @@ namespace TFlex.Model
             writer.Flush();
 
             var binBytes = bin.ToArray();
-            var uri = Archive ? Path.GetFileNameWithoutExtension(path) + ".bin"
-                : "data:application/octet-stream;base64," + Convert.ToBase64String(binBytes);
+            var uri = Path.GetFileNameWithoutExtension(path) + ".bin";
             var json = "{\"asset\":{\"version\":\"2.0\",\"generator\":\"T-FLEX CAD stand-in\"},\"scene\":0,"
                 + F("\"scenes\":[{{\"nodes\":[{0}]}}],", nodes.Count)
                 // glTF is Y-up and the CAD Z-up: a root node turns the bodies -90° about X.
@@ -213,6 +211,7 @@ namespace TFlex.Model
             if (!Archive)
             {
                 File.WriteAllText(path, json, new UTF8Encoding(false));
+                File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(path)!, uri), binBytes);
                 return true;
             }
             using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))

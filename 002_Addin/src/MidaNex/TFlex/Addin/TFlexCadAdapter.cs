@@ -89,13 +89,15 @@ public sealed class TFlexCadAdapter : ICADAdapter
                         continue;
                     }
 
-                    // The exporter may write several files (glTF, buffers, textures, zip); the
-                    // largest one over 32 bytes is taken as the main output. Tiny or empty stubs
-                    // are ignored, so a zero-length file counts as no output.
+                    // The exporter may write several files (glTF, buffers, textures, zip); the one
+                    // it was asked to write is taken as the main output, else the largest one over
+                    // 32 bytes. Tiny or empty stubs are ignored, so a zero-length file counts as no
+                    // output.
                     var foundOnDisk = Directory.GetFiles(scratch)
                         .Select(p => new FileInfo(p))
                         .Where(fi => fi.Length > 32)
-                        .OrderByDescending(fi => fi.Length)
+                        .OrderByDescending(fi => string.Equals(fi.Name, Path.GetFileName(exportTarget), StringComparison.OrdinalIgnoreCase))
+                        .ThenByDescending(fi => fi.Length)
                         .FirstOrDefault();
                     if (foundOnDisk is null)
                     {
