@@ -87,6 +87,18 @@ public class ExportPipelineTests
     }
 
     [Fact]
+    public void AGlbOfASceneWithoutMaterialsPointsToNone()
+    {
+        var scene = new CadSceneIR { Root = new DriveNode { Name = "Part", Model = "tri" } };
+        scene.Prototypes.Add(new CadMeshPrototype { Id = "tri", Geometry = new DriveGeometry { Positions = new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, Triangles = new[] { 0, 1, 2 } } });
+
+        var json = TestFiles.GlbJson(SimpleGlbWriter.FromScene(scene));
+
+        Assert.Contains("\"indices\":2", json);
+        Assert.DoesNotContain("\"material\"", json);
+    }
+
+    [Fact]
     public void ExtractingAFileThatIsNotAZipThrows()
     {
         var path = Path.Combine(TestFiles.NewDir(), "bad.midaNex");

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using MidaNex.Core.Models;
 
 namespace MidaNex.Core.Gltf;
@@ -129,7 +130,8 @@ public static class SimpleGlbWriter
             ["scene"] = 0
         };
 
-        var jsonStr = JsonSerializer.Serialize(gltf);
+        // A null material index is left out, so the primitive takes glTF's default material.
+        var jsonStr = JsonSerializer.Serialize(gltf, new JsonSerializerOptions { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull });
         var jsonBytes = Encoding.UTF8.GetBytes(jsonStr);
         int jsonPad = (4 - (jsonBytes.Length % 4)) % 4;
         // Padding is computed here rather than with Align4, since the BIN stream is not padded
@@ -152,11 +154,11 @@ public static class SimpleGlbWriter
         for (int i = 0; i < binPad; i++) w.Write((byte)0);
         return outMs.ToArray();
 
-        int ResolveMaterialIndex(string? appearanceName)
+        int? ResolveMaterialIndex(string? appearanceName)
         {
-            // Returns 0 even when no materials exist, which would then point to a missing
-            // material.
-            if (string.IsNullOrEmpty(appearanceName) || ir.Materials.Count == 0) return 0;
+            // With no materials there is no index to point to.
+            if (ir.Materials.Count == 0) return null;
+            if (string.IsNullOrEmpty(appearanceName)) return 0;
             for (int i = 0; i < ir.Materials.Count; i++)
             {
                 if (string.Equals(ir.Materials[i].Name, appearanceName, StringComparison.OrdinalIgnoreCase))
